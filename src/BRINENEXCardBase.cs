@@ -175,7 +175,7 @@ namespace PeldaLin
                 if (nRetCode == 0)
                 {
                     byte[] pbResouce = new byte[(int)pcchReaders];
-                    uint resouceLength = 0;
+                    uint resouceLength = pcchReaders;
                     nRetCode = SCardListReaders(hContext, null, pbResouce, out resouceLength);
                     if (nRetCode == 0)
                     {

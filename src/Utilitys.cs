@@ -289,9 +289,8 @@ namespace PeldaLin
 
                     if ((long)oErrorTable != 0)
                     {
-                        // This appends the numeric value of the matched member, which equals
-                        // errorCode.
-                        sResult += "(" + Convert.ToInt64(oErrorTable) + ")";
+                        // This appends the name of the matched member, as the cases above do.
+                        sResult += "(" + oErrorTable + ")";
                     }
                 }
             }
@@ -328,8 +327,8 @@ namespace PeldaLin
                 string sToday = DateTime.Now.ToString("yyyyMMdd");
                 string sCheckLog = string.Format(@"{0}\{1}.log", sLog, sToday);
 
-                // "hh" is the 12-hour hour with no AM/PM marker.
-                string sNowTime = DateTime.Now.ToString("yyyy/MM/dd hh:mm:ss");
+                // "HH" is the 24-hour hour.
+                string sNowTime = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
                 // A null msg throws here and is swallowed by the catch, so nothing is written.
                 string sTmpMsg = string.Format("[{0}]{1}{2}", sNowTime, System.Environment.NewLine, msg.Trim());
                 // Opens the file in append mode with UTF-8, creating it if needed. The using block
