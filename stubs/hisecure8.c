@@ -74,9 +74,11 @@ static int card_in(void)
 {
     char *reader = first_reader(), path[4096];
     struct stat st;
-    snprintf(path, sizeof path, "%s/card", getenv("SMARTCARD_DIR"));
+    if (!reader)
+        return 0;
     free(reader);
-    return reader && stat(path, &st) == 0 && S_ISDIR(st.st_mode);
+    snprintf(path, sizeof path, "%s/card", getenv("SMARTCARD_DIR"));
+    return stat(path, &st) == 0 && S_ISDIR(st.st_mode);
 }
 
 /* Gives the data in buffer, whose size comes in *size and the data's length goes out. */
