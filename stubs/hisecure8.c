@@ -23,14 +23,17 @@
 #define CKR_PIN_LOCKED 164u
 #define PIN_TRIES 5
 
-static FILE *open_file(const char *name, const char *mode)
+/* Puts the path of name in the folder named by SMARTCARD_DIR in path; 0 when there is no such folder. */
+static int path_of(const char *name, char *path, size_t size)
 {
     const char *dir = getenv("SMARTCARD_DIR");
+    return dir && snprintf(path, size, "%s/%s", dir, name) > 0;
+}
+
+static FILE *open_file(const char *name, const char *mode)
+{
     char path[4096];
-    if (!dir)
-        return NULL;
-    snprintf(path, sizeof path, "%s/%s", dir, name);
-    return fopen(path, mode);
+    return path_of(name, path, sizeof path) ? fopen(path, mode) : NULL;
 }
 
 /* The file's bytes with a NUL after them (free them), or NULL when it is missing; text drops the
@@ -77,8 +80,7 @@ static int card_in(void)
     if (!reader)
         return 0;
     free(reader);
-    snprintf(path, sizeof path, "%s/card", getenv("SMARTCARD_DIR"));
-    return stat(path, &st) == 0 && S_ISDIR(st.st_mode);
+    return path_of("card", path, sizeof path) && stat(path, &st) == 0 && S_ISDIR(st.st_mode);
 }
 
 /* Gives the data in buffer, whose size comes in *size and the data's length goes out. */
