@@ -35,9 +35,11 @@ namespace PeldaLin
                         SCardReleaseContext(hContext);
                         return nReaderName.Substring(0,nReaderName.Length-1);
                     }
+                    SCardReleaseContext(hContext);
                     Log.Write($"SCardListReaders ErrorCode={nRetCode}");
                     return ErrorHandle.Convert2Msg(nRetCode);
                 }
+                SCardReleaseContext(hContext);
                 Log.Write($"SCardListReaders ErrorCode={nRetCode}");
                 return ErrorHandle.Convert2Msg(nRetCode);
             }
@@ -154,7 +156,8 @@ namespace PeldaLin
         public bool CheckCard(string Reader)
         {
             string msg = GetCardStatus(Reader);
-            if (!string.IsNullOrEmpty(msg))
+            //有卡時為ATR長度，無卡時為空字串，其餘為錯誤訊息
+            if (uint.TryParse(msg, out _))
             {
                 return true;
             }

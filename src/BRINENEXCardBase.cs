@@ -101,7 +101,7 @@ namespace PeldaLin
             int cNameLength = 4096;
             byte[] certBytes = new byte[cNameLength];
 
-            if (GetCardStatus(cardName) == "")
+            if (!uint.TryParse(GetCardStatus(cardName), out _))
             {
                 return "沒有憑證!" + cardName + "$";
             }
@@ -207,8 +207,10 @@ namespace PeldaLin
                         }
                         return ErrorHandle.Convert2Msg(nRetCode);
                     }
+                    SCardReleaseContext(hContext);
                     return ErrorHandle.Convert2Msg(nRetCode);
                 }
+                SCardReleaseContext(hContext);
                 return ErrorHandle.Convert2Msg(nRetCode);
             }
             return ErrorHandle.Convert2Msg(nRetCode);
@@ -269,15 +271,21 @@ namespace PeldaLin
             return card;
         }
 
+        private int enabledSafetyOptions; //瀏覽器設定的安全選項
+
         public void GetInterfacceSafyOptions(int riid, out int pdwSupportedOptions, out int pdwEnabledOptions)
         {
             pdwSupportedOptions = 1;  //INTERFACESAFE_FOR_UNTRUSTED_CALLER只提供給COM呼叫端調用
-            pdwEnabledOptions = 2;
+            pdwEnabledOptions = enabledSafetyOptions;
         }
 
         public void SetInterfaceSafetyOptions(int riid, int dwOptionsSetMask, int dwEnabledOptions)
         {
-            //do nothing
+            if ((dwOptionsSetMask & ~1) != 0)
+            {
+                Marshal.ThrowExceptionForHR(unchecked((int)0x80004005)); //E_FAIL：不支援的選項
+            }
+            enabledSafetyOptions = (enabledSafetyOptions & ~dwOptionsSetMask) | (dwEnabledOptions & dwOptionsSetMask);
         }
 
 

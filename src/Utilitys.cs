@@ -206,15 +206,16 @@ namespace PeldaLin
                 // which is CKR_PIN_INCORRECT. CKR_CARD under the same base means a code of
                 // 3657433088 + 29441 = 3657462529.
                 long Cat2No = errorCode - pair.Value;
-                // FirstOrDefault on an empty result gives a default KeyValuePair whose Key is
-                // null, so null means the remainder is not a PKCS#11 code. If two entries shared a
-                // value, the first one enumerated would win.
-                string sVal = dicPKCS11ErrorTable.Where(x => x.Value == Cat2No).FirstOrDefault().Key;
+                // A remainder of 0 means the code is this base itself, so its own name is used,
+                // as the CERT cases need. Otherwise FirstOrDefault on an empty result gives a
+                // default KeyValuePair whose Key is null, so null means the remainder is not a
+                // PKCS#11 code. If two entries shared a value, the first one enumerated would win.
+                string sVal = Cat2No == 0 ? pair.Key : dicPKCS11ErrorTable.Where(x => x.Value == Cat2No).FirstOrDefault().Key;
                 if (sVal != null)
                 {
-                    // Only the keys looked up in the PKCS#11 table can match here, so a case must
-                    // name a key of that table to take effect. A found key without a case, such as
-                    // CKR_OK, leaves sResult empty, and the loop tries the next base.
+                    // A case names a key of the PKCS#11 table, or of the base table for an exact
+                    // base code. A found key without a case, such as OK, leaves sResult empty, and
+                    // the loop tries the next base.
                     switch (sVal)
                     {
                         case "CKR_PIN_LEN_RANGE":

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -75,6 +76,7 @@ namespace PeldaLin.Tests
             Assert.EndsWith("(CRYPTO_CANT_FIND_READER)", readerName);
             Assert.Equal(readerName, card.GetAllCertification());
             Assert.Equal(readerName, card.Read());
+            Assert.False(card.CheckCard("Reader"));
         }
 
         [Fact]
@@ -86,6 +88,19 @@ namespace PeldaLin.Tests
             Remove();
             Assert.False(card.CheckCard("Reader"));
             Assert.Equal("卡片讀取失敗，請確認已插入卡片", card.GetCardID());
+        }
+
+        [Fact]
+        public void InterfaceSafetyOptions_AreTheOnesTheBrowserSets()
+        {
+            card.GetInterfacceSafyOptions(0, out int supported, out int enabled);
+            Assert.Equal(1, supported);
+            Assert.Equal(0, enabled);
+
+            card.SetInterfaceSafetyOptions(0, 1, 1);
+            card.GetInterfacceSafyOptions(0, out supported, out enabled);
+            Assert.Equal(1, enabled);
+            Assert.Throws<COMException>(() => card.SetInterfaceSafetyOptions(0, 2, 2));
         }
 
         [Fact]
