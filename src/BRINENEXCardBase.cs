@@ -273,7 +273,7 @@ namespace PeldaLin
 
         private int enabledSafetyOptions; //瀏覽器設定的安全選項
 
-        public void GetInterfacceSafyOptions(int riid, out int pdwSupportedOptions, out int pdwEnabledOptions)
+        public void GetInterfaceSafetyOptions(int riid, out int pdwSupportedOptions, out int pdwEnabledOptions)
         {
             pdwSupportedOptions = 1;  //INTERFACESAFE_FOR_UNTRUSTED_CALLER只提供給COM呼叫端調用
             pdwEnabledOptions = enabledSafetyOptions;

@@ -378,7 +378,7 @@ namespace PeldaLin
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     public interface IObjectSafety
     {
-        void GetInterfacceSafyOptions(int riid, out int pdwSupportedOptions, out int pdwEnabledOptions);
+        void GetInterfaceSafetyOptions(int riid, out int pdwSupportedOptions, out int pdwEnabledOptions);
         void SetInterfaceSafetyOptions(int riid, int dwOptionsSetMask, int dwEnabledOptions);
     }
 

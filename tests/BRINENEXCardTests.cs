@@ -93,12 +93,12 @@ namespace PeldaLin.Tests
         [Fact]
         public void InterfaceSafetyOptions_AreTheOnesTheBrowserSets()
         {
-            card.GetInterfacceSafyOptions(0, out int supported, out int enabled);
+            card.GetInterfaceSafetyOptions(0, out int supported, out int enabled);
             Assert.Equal(1, supported);
             Assert.Equal(0, enabled);
 
             card.SetInterfaceSafetyOptions(0, 1, 1);
-            card.GetInterfacceSafyOptions(0, out supported, out enabled);
+            card.GetInterfaceSafetyOptions(0, out supported, out enabled);
             Assert.Equal(1, enabled);
             Assert.Throws<COMException>(() => card.SetInterfaceSafetyOptions(0, 2, 2));
         }
