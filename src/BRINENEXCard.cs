@@ -11,7 +11,7 @@ namespace PeldaLin
         /// </summary>
         public string GetReaderName()
         {
-            string nReaderName = "";
+            string readerNames = "";
             uint nRetCode;
             uint hContext = 0;
             nRetCode = SCardEstablishContext(0, IntPtr.Zero, IntPtr.Zero, out hContext);
@@ -21,19 +21,19 @@ namespace PeldaLin
                 nRetCode = SCardListReaders(hContext, null, null, out pcchReaders);
                 if (nRetCode == 0)
                 {
-                    byte[] pbResouce = new byte[(int)pcchReaders];
-                    nRetCode = SCardListReaders(hContext, null, pbResouce, out pcchReaders);
+                    byte[] pbReaders = new byte[(int)pcchReaders];
+                    nRetCode = SCardListReaders(hContext, null, pbReaders, out pcchReaders);
                     if (nRetCode == 0)
                     {
-                        string[] szResouce = Encoding.ASCII.GetString(pbResouce).Split(
+                        string[] szReaders = Encoding.ASCII.GetString(pbReaders).Split(
                                  new Char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
                         //走訪掃描所有讀卡機
-                        for (int i = -1, j = 0; j < szResouce.Length && i < 0; j++)
+                        for (int i = -1, j = 0; j < szReaders.Length && i < 0; j++)
                         {
-                            nReaderName = $"{nReaderName + szResouce[j]}$";
+                            readerNames = $"{readerNames + szReaders[j]}$";
                         }
                         SCardReleaseContext(hContext);
-                        return nReaderName.Substring(0,nReaderName.Length-1);
+                        return readerNames.Substring(0,readerNames.Length-1);
                     }
                     SCardReleaseContext(hContext);
                     Log.Write($"SCardListReaders ErrorCode={nRetCode}");

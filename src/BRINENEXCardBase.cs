@@ -83,13 +83,13 @@ namespace PeldaLin
         public string GetAllCertification()
         {
             #region 取得卡機名稱
-            string cardName;
+            string readerName;
             byte[] nameArray = new byte[65];
             int nLength = 65;
             uint result = GetReaderName(nameArray, ref nLength);
             if (result == 0)
             {
-                cardName = Encoding.UTF8.GetString(nameArray, 0, nLength);
+                readerName = Encoding.UTF8.GetString(nameArray, 0, nLength);
             }
             else
             {
@@ -98,24 +98,24 @@ namespace PeldaLin
             #endregion
 
             StringBuilder msg = new StringBuilder();
-            int cNameLength = 4096;
-            byte[] certBytes = new byte[cNameLength];
+            int certLength = 4096;
+            byte[] certBytes = new byte[certLength];
 
-            if (!uint.TryParse(GetCardStatus(cardName), out _))
+            if (!uint.TryParse(GetCardStatus(readerName), out _))
             {
-                return "沒有憑證!" + cardName + "$";
+                return "沒有憑證!" + readerName + "$";
             }
 
             int emailLength = 256;
-            byte[] emailRequest = new byte[emailLength];
-            result = GetICCardSignCertDERWithEmail(certBytes, ref cNameLength, emailRequest, ref emailLength);
+            byte[] emailBytes = new byte[emailLength];
+            result = GetICCardSignCertDERWithEmail(certBytes, ref certLength, emailBytes, ref emailLength);
             if(result != 0)
             {
                 return ErrorHandle.Convert2Msg(result);
             }
-            byte[] certBytes1 = new byte[cNameLength];
-            Array.Copy(certBytes, certBytes1, cNameLength);
-            using (X509Certificate2 x509Cert = new X509Certificate2(certBytes1))
+            byte[] certDer = new byte[certLength];
+            Array.Copy(certBytes, certDer, certLength);
+            using (X509Certificate2 x509Cert = new X509Certificate2(certDer))
             {
                 string email = "";
                 Regex cnRegex = new Regex("CN");
@@ -125,7 +125,7 @@ namespace PeldaLin
                 if (cnMatch.Success || !ouMatch.Success)
                 {
                     byte[] emailRequest1 = new byte[emailLength];
-                    Array.Copy(emailRequest, emailRequest1, emailLength);
+                    Array.Copy(emailBytes, emailRequest1, emailLength);
                     email = Encoding.UTF8.GetString(emailRequest1);
                     msg.Append("個人憑證!");
                 }
@@ -133,8 +133,8 @@ namespace PeldaLin
                 {
                     msg.Append("單位憑證!");
                 }
-                msg.Append(cardName).Append("!");
-                msg.Append(Convert.ToBase64String(certBytes1, Base64FormattingOptions.InsertLineBreaks)).Append("!");
+                msg.Append(readerName).Append("!");
+                msg.Append(Convert.ToBase64String(certDer, Base64FormattingOptions.InsertLineBreaks)).Append("!");
                 msg.Append(email);
 
             }
@@ -164,7 +164,7 @@ namespace PeldaLin
         public string GetCardStatus(string readerName)
         {
             String SecureReaderName = "";
-            string[] szResouce;
+            string[] szReaders;
             uint nRetCode;
             uint hContext = 0;
             nRetCode = SCardEstablishContext(0, IntPtr.Zero, IntPtr.Zero, out hContext);
@@ -174,16 +174,16 @@ namespace PeldaLin
                 nRetCode = SCardListReaders(hContext, null, null, out pcchReaders);
                 if (nRetCode == 0)
                 {
-                    byte[] pbResouce = new byte[(int)pcchReaders];
-                    uint resouceLength = pcchReaders;
-                    nRetCode = SCardListReaders(hContext, null, pbResouce, out resouceLength);
+                    byte[] pbReaders = new byte[(int)pcchReaders];
+                    uint readersLength = pcchReaders;
+                    nRetCode = SCardListReaders(hContext, null, pbReaders, out readersLength);
                     if (nRetCode == 0)
                     {
-                        szResouce = Encoding.UTF8.GetString(pbResouce).Split(
+                        szReaders = Encoding.UTF8.GetString(pbReaders).Split(
                             new Char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
-                        if (szResouce.Length == 1)
+                        if (szReaders.Length == 1)
                         {
-                            readerName = szResouce[0];
+                            readerName = szReaders[0];
                         }
                         SCARD_READERSTATE ReaderState = new SCARD_READERSTATE
                         {
@@ -232,10 +232,10 @@ namespace PeldaLin
                     uint result = GetICCardSignCertDER(certBytes, ref certLength);
                     if (result == 0)
                     {
-                        byte[] certBytes1 = new byte[certLength];
-                        Array.Copy(certBytes, certBytes1, certLength);
+                        byte[] certDer = new byte[certLength];
+                        Array.Copy(certBytes, certDer, certLength);
 
-                        using (X509Certificate2 x509Cert = new X509Certificate2(certBytes1))
+                        using (X509Certificate2 x509Cert = new X509Certificate2(certDer))
                         {
                             bool unitType = x509Cert.Subject.Contains("CN=") || !x509Cert.Subject.Contains("OU=") ? false : true;
 

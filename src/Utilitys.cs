@@ -205,18 +205,18 @@ namespace PeldaLin
                 // and that matches nothing. Example: 3657433248 - 3657433088 (BASIC_ERRORS) = 160,
                 // which is CKR_PIN_INCORRECT. CKR_CARD under the same base means a code of
                 // 3657433088 + 29441 = 3657462529.
-                long Cat2No = errorCode - pair.Value;
+                long remainder = errorCode - pair.Value;
                 // A remainder of 0 means the code is this base itself, so its own name is used,
                 // as the CERT cases need. Otherwise FirstOrDefault on an empty result gives a
                 // default KeyValuePair whose Key is null, so null means the remainder is not a
                 // PKCS#11 code. If two entries shared a value, the first one enumerated would win.
-                string sVal = Cat2No == 0 ? pair.Key : dicPKCS11ErrorTable.Where(x => x.Value == Cat2No).FirstOrDefault().Key;
-                if (sVal != null)
+                string sKey = remainder == 0 ? pair.Key : dicPKCS11ErrorTable.Where(x => x.Value == remainder).FirstOrDefault().Key;
+                if (sKey != null)
                 {
                     // A case names a key of the PKCS#11 table, or of the base table for an exact
                     // base code. A found key without a case, such as OK, leaves sResult empty, and
                     // the loop tries the next base.
-                    switch (sVal)
+                    switch (sKey)
                     {
                         case "CKR_PIN_LEN_RANGE":
                             sResult = "PIN碼長度錯誤，應為6碼(CKR_PIN_LEN_RANGE)";
