@@ -21,16 +21,16 @@ namespace PeldaLin
                 nRetCode = SCardListReaders(hContext, null, null, out pcchReaders);
                 if (nRetCode == 0)
                 {
-                    byte[] pbReaders = new byte[(int)pcchReaders];
+                    byte[] pbReaders = new byte[pcchReaders];
                     nRetCode = SCardListReaders(hContext, null, pbReaders, out pcchReaders);
                     if (nRetCode == 0)
                     {
                         string[] szReaders = Encoding.ASCII.GetString(pbReaders).Split(
                                  new Char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
                         //走訪掃描所有讀卡機
-                        for (int i = -1, j = 0; j < szReaders.Length && i < 0; j++)
+                        for (int j = 0; j < szReaders.Length; j++)
                         {
-                            readerNames = $"{readerNames + szReaders[j]}$";
+                            readerNames += szReaders[j] + "$";
                         }
                         SCardReleaseContext(hContext);
                         return readerNames.Substring(0,readerNames.Length-1);
@@ -73,7 +73,7 @@ namespace PeldaLin
         public string CheckPinCode(string pinCode)
         {
             long deviceError = 0;
-            long ret = CheckPin(Encoding.UTF8.GetBytes(pinCode), ref deviceError);
+            uint ret = CheckPin(Encoding.UTF8.GetBytes(pinCode), ref deviceError);
             if (ret == 0)
             {
                 return "1$";
@@ -86,7 +86,7 @@ namespace PeldaLin
             {
                 return "0$第2次PinCode錯誤!";
             }
-            return $"0${ErrorHandle.Convert2Msg(Convert.ToUInt32(ret))}";
+            return $"0${ErrorHandle.Convert2Msg(ret)}";
         }
         /// <summary>
         /// 取得單位憑證
@@ -138,16 +138,14 @@ namespace PeldaLin
             long deviceError = 0;
             byte[] pinCodeBytes = Encoding.UTF8.GetBytes(pinCode);
             byte[] dataBytes = Encoding.UTF8.GetBytes(data);
-            long ret = SignData(pinCodeBytes, dataBytes, dataBytes.Length, signature, ref signatureLength, ref deviceError);
+            uint ret = SignData(pinCodeBytes, dataBytes, dataBytes.Length, signature, ref signatureLength, ref deviceError);
             if (ret == 0)
             {
-                byte[] signature1 = new byte[signatureLength];
-                Array.Copy(signature, signature1, signatureLength);
-                return Convert.ToBase64String(signature1);
+                return Convert.ToBase64String(signature, 0, signatureLength);
             }
 
             Log.Write($"SignData ErrorCode={ret}");
-            return ErrorHandle.Convert2Msg(Convert.ToUInt32(ret));
+            return ErrorHandle.Convert2Msg(ret);
         }
 
         /// <summary>

@@ -124,9 +124,7 @@ namespace PeldaLin
                 Match ouMatch = ouRegex.Match(x509Cert.Subject);
                 if (cnMatch.Success || !ouMatch.Success)
                 {
-                    byte[] emailRequest1 = new byte[emailLength];
-                    Array.Copy(emailBytes, emailRequest1, emailLength);
-                    email = Encoding.UTF8.GetString(emailRequest1);
+                    email = Encoding.UTF8.GetString(emailBytes, 0, emailLength);
                     msg.Append("個人憑證!");
                 }
                 else
@@ -163,7 +161,6 @@ namespace PeldaLin
 
         public string GetCardStatus(string readerName)
         {
-            String SecureReaderName = "";
             string[] szReaders;
             uint nRetCode;
             uint hContext = 0;
@@ -174,7 +171,7 @@ namespace PeldaLin
                 nRetCode = SCardListReaders(hContext, null, null, out pcchReaders);
                 if (nRetCode == 0)
                 {
-                    byte[] pbReaders = new byte[(int)pcchReaders];
+                    byte[] pbReaders = new byte[pcchReaders];
                     uint readersLength = pcchReaders;
                     nRetCode = SCardListReaders(hContext, null, pbReaders, out readersLength);
                     if (nRetCode == 0)
@@ -201,7 +198,7 @@ namespace PeldaLin
                         {
                             if (ReaderState.cbAtr == 0)
                             {
-                                return SecureReaderName;
+                                return "";
                             }
                             return ReaderState.cbAtr.ToString();
                         }
@@ -237,7 +234,7 @@ namespace PeldaLin
 
                         using (X509Certificate2 x509Cert = new X509Certificate2(certDer))
                         {
-                            bool unitType = x509Cert.Subject.Contains("CN=") || !x509Cert.Subject.Contains("OU=") ? false : true;
+                            bool unitType = !x509Cert.Subject.Contains("CN=") && x509Cert.Subject.Contains("OU=");
 
                             string[] subName = x509Cert.Subject.Split(',');
                             foreach (var item in subName)

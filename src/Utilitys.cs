@@ -288,7 +288,7 @@ namespace PeldaLin
                   .Where(x => (long)x == errorCode)
                   .FirstOrDefault();
 
-                    if ((long)oErrorTable != 0)
+                    if (oErrorTable != ErrorTable.OK)
                     {
                         // This appends the name of the matched member, as the cases above do.
                         sResult += "(" + oErrorTable + ")";
@@ -331,7 +331,7 @@ namespace PeldaLin
                 // "HH" is the 24-hour hour.
                 string sNowTime = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
                 // A null msg throws here and is swallowed by the catch, so nothing is written.
-                string sTmpMsg = string.Format("[{0}]{1}{2}", sNowTime, System.Environment.NewLine, msg.Trim());
+                string sTmpMsg = string.Format("[{0}]{1}{2}", sNowTime, Environment.NewLine, msg.Trim());
                 // Opens the file in append mode with UTF-8, creating it if needed. The using block
                 // closes it after each entry.
                 using (StreamWriter sw = new StreamWriter(sCheckLog, true, Encoding.UTF8))
