@@ -160,9 +160,7 @@ namespace PeldaLin
             dicPKCS11ErrorTable.Add("CKR_USER_TOO_MANY_TYPES", 261);
             dicPKCS11ErrorTable.Add("CKR_WRAPPED_KEY_INVALID", 272);
             dicPKCS11ErrorTable.Add("CKR_WRAPPED_KEY_LEN_RANGE", 274);
-            // Lookup is by value and the result is compared to case labels, so this key, with its
-            // trailing spaces, can only match a label written the same way.
-            dicPKCS11ErrorTable.Add("CKR_WRAPPING_KEY_HANDLE_INVALID       ", 275);
+            dicPKCS11ErrorTable.Add("CKR_WRAPPING_KEY_HANDLE_INVALID", 275);
             dicPKCS11ErrorTable.Add("CKR_WRAPPING_KEY_SIZE_RANGE", 276);
             dicPKCS11ErrorTable.Add("CKR_WRAPPING_KEY_TYPE_INCONSISTENT", 277);
             dicPKCS11ErrorTable.Add("CKR_RANDOM_SEED_NOT_SUPPORTED", 288);
