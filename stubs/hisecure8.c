@@ -2,7 +2,7 @@
    of the folder card/ in the folder named by SMARTCARD_DIR, in the first reader of its file readers.
    card/ holds cert.der (the signing certificate), key.pem (its private key), serial, pin, email and
    tries (PIN tries left, 5 when missing). Signs with OpenSSL's libcrypto. The error codes are those of
-   src/Utilitys.cs. stubs.targets builds it as libHiSecure8.so beside PeldaLin.dll. */
+   src/Utilities.cs. stubs.targets builds it as libHiSecure8.so beside PeldaLin.dll. */
 #include <ctype.h>
 #include <stdint.h>
 #include <stdio.h>

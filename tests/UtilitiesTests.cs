@@ -5,7 +5,7 @@ using Xunit;
 
 namespace PeldaLin.Tests
 {
-    public class UtilitysTests
+    public class UtilitiesTests
     {
         private const string Generic = "作業錯誤，請重新操作或洽管理員。Error Code：";
 
