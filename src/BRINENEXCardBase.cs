@@ -172,8 +172,7 @@ namespace PeldaLin
                 if (nRetCode == 0)
                 {
                     byte[] pbReaders = new byte[pcchReaders];
-                    uint readersLength = pcchReaders;
-                    nRetCode = SCardListReaders(hContext, null, pbReaders, out readersLength);
+                    nRetCode = SCardListReaders(hContext, null, pbReaders, out pcchReaders);
                     if (nRetCode == 0)
                     {
                         szReaders = Encoding.UTF8.GetString(pbReaders).Split(
